@@ -269,7 +269,10 @@ class Fenster : Form
     {
         try
         {
-            Process.GetCurrentProcess().PriorityClass = ProcessPriorityClass.AboveNormal;
+            using (var selbst = Process.GetCurrentProcess())
+            {
+                selbst.PriorityClass = ProcessPriorityClass.AboveNormal;
+            }
         }
         catch { }
 
@@ -279,13 +282,15 @@ class Fenster : Form
             {
                 try
                 {
-                    var prozess = Process.GetProcessById(eintrag.ProcessId);
-                    // Checking before setting skips processes that are already raised; any process
-                    // that exits or refuses access is skipped by its own catch, so the loop
-                    // continues.
-                    if (prozess.PriorityClass != ProcessPriorityClass.AboveNormal)
+                    using (var prozess = Process.GetProcessById(eintrag.ProcessId))
                     {
-                        prozess.PriorityClass = ProcessPriorityClass.AboveNormal;
+                        // Checking before setting skips processes that are already raised; any process
+                        // that exits or refuses access is skipped by its own catch, so the loop
+                        // continues.
+                        if (prozess.PriorityClass != ProcessPriorityClass.AboveNormal)
+                        {
+                            prozess.PriorityClass = ProcessPriorityClass.AboveNormal;
+                        }
                     }
                 }
                 catch { }
@@ -307,7 +312,7 @@ class Fenster : Form
         {
             alterRahmen = FormBorderStyle;
             alterZustand = WindowState;
-            alteLage = Bounds;
+            alteLage = WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
             FormBorderStyle = FormBorderStyle.None;
             // The state is set to Normal first so that Bounds can cover the whole screen the
             // window is on, even if it was maximized.
@@ -366,7 +371,7 @@ class Fenster : Form
             Rectangle lage = vollbild ? alteLage : WindowState == FormWindowState.Normal ? Bounds : RestoreBounds;
             File.WriteAllText(LageDatei, string.Format("{0},{1},{2},{3},{4}",
                 lage.X, lage.Y, lage.Width, lage.Height,
-                WindowState == FormWindowState.Maximized ? "max" : "normal"));
+                (vollbild ? alterZustand : WindowState) == FormWindowState.Maximized ? "max" : "normal"));
         }
         catch { }
     }

@@ -190,6 +190,17 @@ public class FensterTests : IDisposable
         Assert.Equal(FormBorderStyle.Sizable, fenster.FormBorderStyle);
         Assert.Equal(new Rectangle(50, 60, 500, 400), fenster.Bounds);
         Assert.Equal(FormWindowState.Normal, fenster.WindowState);
+
+        // Aus dem maximierten Fenster bleiben die normale Lage und "max" gemerkt. Ein neues Fenster,
+        // weil Mono nach einem Rahmenwechsel den maximierten Zustand nicht mehr meldet.
+        fenster.Close();
+        fenster = Zeigen("http://127.0.0.1:1/");
+        fenster.WindowState = FormWindowState.Maximized;
+        Warten(() => false, 1000);
+        vollbild.Invoke(fenster, new object[] { true });
+        Warten(() => false, 1000);
+        fenster.Close();
+        Assert.Equal("50,60,500,400,max", File.ReadAllText(LageDatei));
     }
 
     [Fact]
